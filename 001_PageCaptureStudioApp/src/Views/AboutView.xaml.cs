@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace PageCaptureStudio.App.Views;
+
+public partial class AboutView : System.Windows.Controls.UserControl
+{
+    public AboutView()
+    {
+        // Loads the XAML-defined layout.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace PageCaptureStudio.App.Views;
+
+public partial class SessionsView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the markup; this view has no logic here.
+    /// </summary>
+    public SessionsView()
+    {
+        InitializeComponent();
+    }
+}
