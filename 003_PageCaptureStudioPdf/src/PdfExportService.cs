@@ -117,6 +117,8 @@ public sealed class PdfExportService : IPdfExportService
             for (int i = 0; i < ordered.Count; i++)
             {
                 ct.ThrowIfCancellationRequested();
+                // A missing capture would leave a PDF with no pages, which cannot be saved; skip it.
+                if (!File.Exists(Path.Combine(session.CapturesPath, ordered[i].FileName))) continue;
                 // Numbers come from the page's sorted position, not from its Order value, e.g. the
                 // third page becomes name_0003.pdf.
                 string final = UniquePath(folder, $"{baseName}_{i + 1:D4}", "pdf");
