@@ -88,6 +88,8 @@ public partial class App : System.Windows.Application
             _main.StateChanged += OnMainStateChanged;
             // Stops a running capture when the window closes so the session is not left running.
             _main.Closing += (_, _) => GracefulStop();
+            // ShutdownMode is explicit (App.xaml), so closing the main window is what ends the app.
+            _main.Closed += (_, _) => Shutdown();
             _main.Show();
         }
         catch (Exception ex)

@@ -97,6 +97,8 @@ public sealed partial class ReviewViewModel : ObservableObject, IRefreshable
         // Capture can stop on its own, so the flag is cleared from the coordinator event rather
         // than only on refresh.
         _coordinator.SessionStopped += (_, _) => IsCapturing = false;
+        // A run started from the wizard begins after this page's refresh, so the flag is set here.
+        _coordinator.SessionStarted += _ => IsCapturing = true;
     }
 
     public ObservableCollection<PageItemViewModel> Pages { get; } = new();

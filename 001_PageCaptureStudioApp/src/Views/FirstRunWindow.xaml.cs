@@ -12,7 +12,7 @@ public partial class FirstRunWindow : Window
     public string? StorageFolder => StorageBox.Text;
 
     /// <summary>
-    /// The heading and tagline come from the default branding, not the loaded file.
+    /// The heading and tagline come from AppBranding.Default, which App.OnStartup has loaded from branding.json.
     /// </summary>
     public FirstRunWindow(string defaultStorageFolder)
     {

@@ -1,0 +1,6 @@
+namespace PageCaptureStudio.App.Services;
+
+public interface INotificationService
+{
+    void Info(string title, string message);
+}
