@@ -19,7 +19,7 @@ public sealed class CaptureEngineTests
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
 
     [Fact]
-    public async Task AutomaticRun_CapturesEveryPageInOrderAndEndsAtTheRepeat()
+    public async Task An_automatic_run_captures_every_page_in_order_and_ends_at_the_repeat()
     {
         var settings = Fast(CaptureMode.Automatic);
         settings.EndDetection.WaitUntilStable = true;
@@ -49,7 +49,7 @@ public sealed class CaptureEngineTests
     }
 
     [Fact]
-    public async Task FreePlan_SavesWatermarkedPagesAndEndsAfterTheTenthCaptureOfTheDay()
+    public async Task The_free_plan_saves_watermarked_pages_and_ends_after_the_tenth_capture_of_the_day()
     {
         using var page = Page(1);
         using var host = Host();
@@ -73,7 +73,7 @@ public sealed class CaptureEngineTests
     }
 
     [Fact]
-    public async Task TimedRun_WaitsAtLeastTheMinimumIntervalAndEndsAtMaxPages()
+    public async Task A_timed_run_waits_at_least_the_minimum_interval_and_ends_at_max_pages()
     {
         var settings = Fast(CaptureMode.Timed);
         settings.TimedIntervalMs = 20;
@@ -94,7 +94,7 @@ public sealed class CaptureEngineTests
     }
 
     [Fact]
-    public async Task ManualRun_CapturesOnlyOnCaptureNowAndEndsOnStop()
+    public async Task A_manual_run_captures_only_on_capture_now_and_ends_on_stop()
     {
         using var host = Host();
         var (engine, session) = await StartAsync(host, Fast(CaptureMode.Manual), Page(1), Page(2), Page(3));
@@ -123,7 +123,7 @@ public sealed class CaptureEngineTests
     [Theory]
     [InlineData(true, "AB")]
     [InlineData(false, "A_B")]
-    public async Task BlankPage_IsLeftOutOnlyWhenDetectBlankFrames(bool detectBlank, string expected)
+    public async Task A_blank_page_is_left_out_only_when_blank_frames_are_detected(bool detectBlank, string expected)
     {
         var settings = Fast(CaptureMode.Automatic);
         settings.EndDetection.DetectBlankFrames = detectBlank;
@@ -143,7 +143,7 @@ public sealed class CaptureEngineTests
     [InlineData(DuplicatePolicy.EndSession, 1, 3, "AB", "end of the document")]
     [InlineData(DuplicatePolicy.Skip, 0, 2, "AB", "page limit")]
     [InlineData(DuplicatePolicy.Keep, 0, 3, "AAB", "page limit")]
-    public async Task RepeatedPage_FollowsTheDuplicatePolicyAfterTheRetries(DuplicatePolicy policy, int retries, int maxPages, string expected, string reasonPart)
+    public async Task A_repeated_page_follows_the_duplicate_policy_after_the_retries(DuplicatePolicy policy, int retries, int maxPages, string expected, string reasonPart)
     {
         var settings = Fast(CaptureMode.Automatic);
         settings.EndDetection.DuplicatePolicy = policy;
@@ -159,7 +159,7 @@ public sealed class CaptureEngineTests
     }
 
     [Fact]
-    public async Task Pause_HoldsCapturesAndKeysUntilResume()
+    public async Task Pause_holds_captures_and_keys_until_resume()
     {
         using var host = Host();
         var (engine, session) = await StartAsync(host, Fast(CaptureMode.Automatic), Page(1), Page(2), Page(3));
@@ -179,7 +179,7 @@ public sealed class CaptureEngineTests
     }
 
     [Fact]
-    public async Task FailedRun_MarksTheSessionInterrupted()
+    public async Task A_failed_run_marks_the_session_interrupted()
     {
         var settings = Fast(CaptureMode.Automatic);
         settings.Region = new PixelRect(W, H, 50, 50); // off the screen
