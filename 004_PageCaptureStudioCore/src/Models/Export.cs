@@ -37,7 +37,6 @@ public sealed record ExportProgress(int Current, int Total, string Message);
 /// <summary>One finished export, kept in the session's history.</summary>
 public sealed class ExportRecord
 {
-    public DateTime ExportedUtc { get; set; } = DateTime.UtcNow;
     /// <summary>The folder the files went to.</summary>
     public string OutputPath { get; set; } = string.Empty;
     public ExportOutputs Outputs { get; set; }
