@@ -162,6 +162,8 @@ public partial class App : System.Windows.Application
         coord.SessionStarted += _ =>
         {
             if (settings.Current.MinimizeToTray) _tray?.ShowTrayIcon(true);
+            // Out of the way, so the document is the window in front: it takes the keys and the captures show it.
+            if (_main is not null) _main.WindowState = WindowState.Minimized;
         };
         coord.SessionStopped += (_, _) =>
         {

@@ -3,12 +3,13 @@ using System.Text;
 
 namespace PageCaptureStudio.Capture;
 
-/// <summary>The user32 calls the Win32 services make. Declarations compile anywhere; they run only on Windows.</summary>
+/// <summary>The user32 (and dwmapi) calls the Win32 services make. Declarations compile anywhere; they run only on Windows.</summary>
 internal static class NativeMethods
 {
     public const int SM_XVIRTUALSCREEN = 76, SM_YVIRTUALSCREEN = 77, SM_CXVIRTUALSCREEN = 78, SM_CYVIRTUALSCREEN = 79;
     public const uint MONITORINFOF_PRIMARY = 1;
     public const int SW_RESTORE = 9;
+    public const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
     public const uint INPUT_MOUSE = 0, INPUT_KEYBOARD = 1;
     public const uint KEYEVENTF_EXTENDEDKEY = 0x1, KEYEVENTF_KEYUP = 0x2;
     public const uint MOUSEEVENTF_LEFTDOWN = 0x2, MOUSEEVENTF_LEFTUP = 0x4;
@@ -58,7 +59,7 @@ internal static class NativeMethods
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] public static extern int GetWindowTextLength(nint hwnd);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] public static extern int GetWindowText(nint hwnd, StringBuilder text, int max);
     [DllImport("user32.dll")] public static extern uint GetWindowThreadProcessId(nint hwnd, out uint processId);
-    [DllImport("user32.dll")] public static extern bool GetWindowRect(nint hwnd, out RECT rect);
+    [DllImport("dwmapi.dll")] public static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out RECT value, int size);
     [DllImport("user32.dll")] public static extern nint GetForegroundWindow();
     [DllImport("user32.dll")] public static extern bool SetForegroundWindow(nint hwnd);
     [DllImport("user32.dll")] public static extern bool IsIconic(nint hwnd);

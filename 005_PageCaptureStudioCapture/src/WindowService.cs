@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
 using PageCaptureStudio.Core.Geometry;
@@ -19,10 +20,12 @@ public sealed class WindowService : IWindowService
         EnumWindows((hwnd, _) =>
         {
             int length = GetWindowTextLength(hwnd);
-            if (!IsWindowVisible(hwnd) || length == 0) return true;
+            // A minimised window sits at (-32000, -32000): there is nothing of it on screen to capture.
+            if (!IsWindowVisible(hwnd) || length == 0 || IsIconic(hwnd)) return true;
             var title = new StringBuilder(length + 1);
             GetWindowText(hwnd, title, title.Capacity);
-            GetWindowRect(hwnd, out var r);
+            // GetWindowRect includes the invisible resize borders; DWM's frame bounds are what is on screen.
+            DwmGetWindowAttribute(hwnd, DWMWA_EXTENDED_FRAME_BOUNDS, out var r, Marshal.SizeOf<RECT>());
             GetWindowThreadProcessId(hwnd, out var pid);
             windows.Add(new WindowInfo
             {

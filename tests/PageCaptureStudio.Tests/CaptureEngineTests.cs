@@ -48,6 +48,27 @@ public sealed class CaptureEngineTests
         Assert.Equal(saved.Pages[0].ThumbnailFileName, saved.SessionThumbnailFileName);
     }
 
+    /// <summary>Slides of one layout; a 9 × 8 difference hash gave slides 2 and 3 one value.</summary>
+    [Fact]
+    public async Task An_automatic_run_tells_apart_slides_of_one_layout()
+    {
+        string[][] text =
+        {
+            new[] { "Slide 1", "sales review review data", "price test plan risk", "scope time data cost" },
+            new[] { "Slide 2", "goal user review time", "market time scope build", "risk review build plan" },
+            new[] { "Slide 3", "build data ship risk", "sales data cost plan", "review time goal sales" },
+            new[] { "Slide 4", "user test sales user", "team review review team", "test price market data" },
+        };
+        var slides = text.Select(Slide).ToArray();
+        var settings = Fast(CaptureMode.Automatic);
+        settings.Region = new PixelRect(0, 0, 320, 240);
+        using var host = Host();
+        var (engine, session) = await StartAsync(host, settings, slides);
+
+        Assert.Contains("end of the document", await engine.RunAsync(session).WaitAsync(Timeout));
+        Assert.Equal("ABCD", Pattern(session, ('A', slides[0]), ('B', slides[1]), ('C', slides[2]), ('D', slides[3])));
+    }
+
     [Fact]
     public async Task The_free_plan_saves_watermarked_pages_and_ends_after_the_tenth_capture_of_the_day()
     {
@@ -73,17 +94,14 @@ public sealed class CaptureEngineTests
     }
 
     [Fact]
-    public async Task A_timed_run_waits_at_least_the_minimum_interval_and_ends_at_max_pages()
+    public async Task A_timed_run_on_an_unchanging_page_waits_at_least_the_minimum_interval_and_ends_at_max_pages()
     {
         var settings = Fast(CaptureMode.Timed);
         settings.TimedIntervalMs = 20;
         settings.MinCaptureIntervalMs = 150;
         settings.EndDetection.MaxPages = 3;
         using var host = Host();
-        var (engine, session) = await StartAsync(host, settings, Page(1), Page(2), Page(3), Page(4));
-        var desktop = host.Get<StandInDesktop>();
-        // The user turns the pages; a timed run only watches.
-        engine.PageCaptured += _ => desktop.SendNavigationKey(NavigationKey.PageDown);
+        var (engine, session) = await StartAsync(host, settings, Page(1));
 
         var reason = await engine.RunAsync(session).WaitAsync(Timeout);
 
@@ -94,7 +112,7 @@ public sealed class CaptureEngineTests
     }
 
     [Fact]
-    public async Task A_manual_run_captures_only_on_capture_now_and_ends_on_stop()
+    public async Task A_manual_run_captures_each_capture_now_even_of_one_page_and_ends_on_stop()
     {
         using var host = Host();
         var (engine, session) = await StartAsync(host, Fast(CaptureMode.Manual), Page(1), Page(2), Page(3));
@@ -107,14 +125,13 @@ public sealed class CaptureEngineTests
         Assert.Empty(session.Pages);
         engine.CaptureNow();
         Assert.True(await waiting.WaitAsync(Timeout));
-        desktop.SendNavigationKey(NavigationKey.PageDown);
         engine.CaptureNow();
         Assert.True(await waiting.WaitAsync(Timeout));
         engine.Stop();
 
         Assert.Equal("Stopped.", await run.WaitAsync(Timeout));
         Assert.Equal(2, session.Pages.Count);
-        Assert.Equal(1, desktop.CurrentPage); // the run itself pressed no key
+        Assert.Equal(0, desktop.CurrentPage); // the run itself pressed no key
         var saved = await host.Get<ISessionService>().LoadAsync(session.FolderPath);
         Assert.Equal(SessionStatus.Captured, saved!.Status);
         Assert.Equal(2, saved.Pages.Count);
@@ -205,6 +222,20 @@ public sealed class CaptureEngineTests
     };
 
     private static Bitmap Page(int seed) => TestHost.DrawPage(W, H, seed);
+
+    /// <summary>A 320 × 240 slide: the title in a bar, then one bullet line per further string.</summary>
+    private static Bitmap Slide(string[] lines)
+    {
+        var bmp = new Bitmap(320, 240);
+        using var g = Graphics.FromImage(bmp);
+        using var title = new Font(FontFamily.GenericSansSerif, 15, FontStyle.Bold, GraphicsUnit.Pixel);
+        using var body = new Font(FontFamily.GenericSansSerif, 12, GraphicsUnit.Pixel);
+        g.Clear(Color.White);
+        g.FillRectangle(Brushes.SteelBlue, 0, 0, 320, 40);
+        g.DrawString(lines[0], title, Brushes.White, 16, 10);
+        for (int i = 1; i < lines.Length; i++) g.DrawString("• " + lines[i], body, Brushes.Black, 16, 60 + (i - 1) * 30);
+        return bmp;
+    }
 
     /// <summary>The container as the app builds it, with CaptureEngine registered as App.ConfigureServices does.</summary>
     private static TestHost Host() => new(s => s.AddTransient<CaptureEngine>());

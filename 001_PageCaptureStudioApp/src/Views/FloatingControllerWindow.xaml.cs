@@ -1,5 +1,7 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media.Effects;
 using PageCaptureStudio.Core.Geometry;
 
@@ -10,6 +12,28 @@ public partial class FloatingControllerWindow : Window
     public FloatingControllerWindow()
     {
         InitializeComponent();
+    }
+
+    private const int GWL_EXSTYLE = -20;
+    private const int WS_EX_NOACTIVATE = 0x08000000;
+    private const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
+    [DllImport("user32.dll")]
+    private static extern int GetWindowLong(nint hWnd, int index);
+    [DllImport("user32.dll")]
+    private static extern int SetWindowLong(nint hWnd, int index, int value);
+    [DllImport("user32.dll")]
+    private static extern bool SetWindowDisplayAffinity(nint hWnd, uint affinity);
+
+    /// <summary>
+    /// Kept out of every capture, since it may sit inside the region, and never activated by a click,
+    /// so the navigation key keeps going to the document (ShowActivated holds only for the first show).
+    /// </summary>
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        base.OnSourceInitialized(e);
+        var hwnd = new WindowInteropHelper(this).Handle;
+        SetWindowLong(hwnd, GWL_EXSTYLE, GetWindowLong(hwnd, GWL_EXSTYLE) | WS_EX_NOACTIVATE);
+        SetWindowDisplayAffinity(hwnd, WDA_EXCLUDEFROMCAPTURE);
     }
 
     private void OnDragMove(object sender, MouseButtonEventArgs e)
