@@ -70,6 +70,7 @@ public partial class App : System.Windows.Application
             _tray = _services.GetRequiredService<TrayService>();
             _tray.Initialize(branding.ProductName);
             _tray.SetSoundEnabled(settings.Current.SoundNotifications);
+            settings.SettingsChanged += (_, _) => _tray.SetSoundEnabled(settings.Current.SoundNotifications);
             // Open restores the window; Exit shuts down, which runs OnExit.
             _tray.OpenRequested += RestoreMainWindow;
             _tray.ExitRequested += () => Shutdown();

@@ -8,4 +8,6 @@ public interface ISettingsService
     string AppDataPath { get; }
     Task LoadAsync(CancellationToken ct = default);
     Task UpdateAsync(Action<AppSettings> mutate, CancellationToken ct = default);
+    /// <summary>Raised after an update has been saved.</summary>
+    event EventHandler? SettingsChanged;
 }
