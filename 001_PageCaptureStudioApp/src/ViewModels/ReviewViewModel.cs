@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Security.Cryptography;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PageCaptureStudio.App.Services;
@@ -99,6 +100,9 @@ public sealed partial class ReviewViewModel : ObservableObject, IRefreshable
         _coordinator.SessionStopped += (_, _) => IsCapturing = false;
         // A run started from the wizard begins after this page's refresh, so the flag is set here.
         _coordinator.SessionStarted += _ => IsCapturing = true;
+        // Deleted pages belong to the session they were deleted from, so Undo forgets them when
+        // another session opens.
+        _workspace.CurrentSessionChanged += (_, _) => { _undo.Clear(); CanUndo = false; };
     }
 
     public ObservableCollection<PageItemViewModel> Pages { get; } = new();
@@ -236,8 +240,8 @@ public sealed partial class ReviewViewModel : ObservableObject, IRefreshable
     }
 
     /// <summary>
-    /// Holds deleted pages for Undo, newest on top. Only DeleteSelected pushes onto it, and nothing
-    /// here clears it.
+    /// Holds deleted pages for Undo, newest on top. DeleteSelected and RemoveExactDuplicates push
+    /// onto it, and it is cleared when another session opens.
     /// </summary>
     private readonly Stack<(PageItemViewModel Page, int Index)> _undo = new();
 
@@ -258,24 +262,34 @@ public sealed partial class ReviewViewModel : ObservableObject, IRefreshable
     [RelayCommand]
     private void RemoveExactDuplicates()
     {
-        var seen = new HashSet<ulong>();
+        var seen = new HashSet<string>();
         var removed = new List<PageItemViewModel>();
 
-        // The first page in grid order with a given hash is kept, and later pages with the same
-        // hash are removed. Removal happens after the scan because the collection cannot change
-        // during foreach.
+        // The first page in grid order with given file contents is kept, and later pages with the
+        // same contents are removed. The perceptual hash is not used: distinct pages that look alike
+        // can share it. A missing file keys on its path, so it matches nothing. Removal happens after
+        // the scan because the collection cannot change during foreach.
         foreach (var page in Pages)
         {
-            ulong hash = page.Model.PerceptualHash;
+            string hash = File.Exists(page.FullImagePath)
+                ? Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(page.FullImagePath)))
+                : page.FullImagePath;
             if (!seen.Add(hash))
                 removed.Add(page);
         }
 
+        // Pushed like DeleteSelected's removals, so Undo brings each page back.
         foreach (var page in removed)
+        {
+            _undo.Push((page, Pages.IndexOf(page)));
             Pages.Remove(page);
+        }
 
         if (removed.Count > 0)
+        {
+            CanUndo = true;
             Reindex();
+        }
 
         _dialogs.Info("Remove duplicates", $"Removed {removed.Count} exact duplicate page(s).");
     }
@@ -285,7 +299,10 @@ public sealed partial class ReviewViewModel : ObservableObject, IRefreshable
     {
         int flagged = 0;
         // Compares each page only with the page just before it, so a near-match further away is
-        // not flagged. Page 0 is never flagged and keeps its previous flag.
+        // not flagged. Page 0 has no page before it, so its flag, left from an earlier position, is
+        // cleared.
+        if (Pages.Count > 0)
+            Pages[0].IsPossibleDuplicate = false;
         for (int i = 1; i < Pages.Count; i++)
         {
             FrameComparison comparison = _compare.Compare(Pages[i].Model.PerceptualHash, Pages[i - 1].Model.PerceptualHash);

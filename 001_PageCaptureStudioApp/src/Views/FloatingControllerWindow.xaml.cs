@@ -47,8 +47,10 @@ public partial class FloatingControllerWindow : Window
 
     /// <summary>
     /// Docks the controller near the bottom-right of the work area. If the region's bottom-right
-    /// corner reaches into that spot, it moves to the top-left instead. Example: with a 1920×1040
-    /// work area it sits at 1620,820, and a region ending past 1600,800 sends it to 20,20.
+    /// corner reaches into that spot, it moves to the top-left instead. The region is in physical
+    /// pixels and the work area in device-independent units, so the region is divided by the DPI
+    /// scale. Example: with a 1920×1040 work area it sits at 1620,820, and at 100% a region ending
+    /// past 1600,800 sends it to 20,20 (at 150%, past 2400,1200).
     /// </summary>
     public void PositionAwayFrom(PixelRect region)
     {
@@ -56,7 +58,7 @@ public partial class FloatingControllerWindow : Window
         Left = work.Right - 300;
         Top = work.Bottom - 220;
 
-        var dpi = 1.0;
+        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX;
         var regionRightDip = region.Right / dpi;
         var regionBottomDip = region.Bottom / dpi;
         if (regionRightDip > work.Right - 320 && regionBottomDip > work.Bottom - 240)

@@ -19,6 +19,11 @@ public partial class RegionSelectionWindow : Window
     /// Selection in physical screen pixels, which is what SelectedRegion returns.
     /// </summary>
     private PixelRect _selPhys;
+    /// <summary>
+    /// Selection from before the last single press. A double-click's first press clears the
+    /// selection, so the double-click confirms this one.
+    /// </summary>
+    private PixelRect _beforePress;
     private int _startX, _startY;
 
     /// <summary>
@@ -49,7 +54,7 @@ public partial class RegionSelectionWindow : Window
         MouseMove += OnMouseMove;
         MouseLeftButtonUp += OnMouseUp;
         // Double-click confirms only a selection that passes the minimum size.
-        MouseDoubleClick += (_, _) => { if (HasValidSelection()) Confirm(); };
+        MouseDoubleClick += (_, _) => { if (!HasValidSelection()) _selPhys = _beforePress; if (HasValidSelection()) Confirm(); };
         KeyDown += OnKeyDown;
     }
 
@@ -63,6 +68,8 @@ public partial class RegionSelectionWindow : Window
         // GetCursorPos gives physical screen coordinates, the same space as _virtual, rather than
         // layout units.
         GetCursorPos(out POINT pt);
+        // A double-click's second press keeps the selection its first press found.
+        if (e.ClickCount == 1) _beforePress = _selPhys;
         _startX = pt.X; _startY = pt.Y;
         _dragging = true;
         _selPhys = new PixelRect(pt.X, pt.Y, 0, 0);
