@@ -5,7 +5,7 @@ namespace PageCaptureStudio.Infrastructure;
 
 /// <summary>
 /// Loads/persists <see cref="AppSettings"/> to the app-data JSON file and notifies subscribers so
-/// the storage root can be applied immediately (FR-STORE-005/006).
+/// the storage root can be applied immediately.
 /// </summary>
 public sealed class SettingsService : ISettingsService
 {

@@ -2,7 +2,7 @@ using PageCaptureStudio.Core.Services;
 
 namespace PageCaptureStudio.Infrastructure;
 
-/// <summary>FR-STORE-001..005, NFR-DATA-03: storage root access, disk-space checks, temp cleanup.</summary>
+/// <summary>Storage root access, disk-space checks, temp cleanup.</summary>
 public sealed class StorageService : IStorageService
 {
     private readonly AppPaths _paths;

@@ -6,9 +6,8 @@ using PageCaptureStudio.Core.Services;
 namespace PageCaptureStudio.Infrastructure;
 
 /// <summary>
-/// Self-contained-EXE update checker (FR-UPD-007). Queries the configured HTTPS feed and reports
-/// whether a newer version is available. Never auto-downloads; every result carries the outcome
-/// (NFR-RELY-03).
+/// Self-contained-EXE update checker. Queries the configured HTTPS feed and reports
+/// whether a newer version is available. Never auto-downloads; every result carries the outcome.
 /// </summary>
 public sealed class UpdateService : IUpdateService
 {
