@@ -16,14 +16,10 @@ namespace PageCaptureStudio.App.ViewModels;
 public sealed partial class SettingsViewModel : ObservableObject, IRefreshable
 {
     private readonly ISettingsService _settings;
-    private readonly ThemeManager _theme;
+    private readonly ThemeManager _themeManager;
     private readonly IDialogService _dialogs;
 
-    /// <summary>
-    /// The trailing underscore yields a generated property named Theme_, which keeps it apart from
-    /// the _theme field holding the ThemeManager.
-    /// </summary>
-    [ObservableProperty] private AppTheme _theme_;
+    [ObservableProperty] private AppTheme _theme;
     [ObservableProperty] private string _accentColorHex = "#2D6CDF";
     [ObservableProperty] private string _languageCode = "en";
     [ObservableProperty] private bool _reducedMotion;
@@ -49,10 +45,10 @@ public sealed partial class SettingsViewModel : ObservableObject, IRefreshable
     public string[] AccentSwatches { get; } = ["#2D6CDF", "#17B890", "#8A5CF6", "#E0562E", "#D6455E", "#0EA5B5", "#F59E0B"];
 
     /// <summary>Constructs the settings view-model.</summary>
-    public SettingsViewModel(ISettingsService settings, ThemeManager theme, IDialogService dialogs)
+    public SettingsViewModel(ISettingsService settings, ThemeManager themeManager, IDialogService dialogs)
     {
         _settings = settings;
-        _theme = theme;
+        _themeManager = themeManager;
         _dialogs = dialogs;
         // Loading assigns every property, so the change hooks below fire during construction: the
         // constructor applies the stored theme, accent and language at once, and runs only after
@@ -75,7 +71,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IRefreshable
     private void LoadFromSettings()
     {
         var s = _settings.Current;
-        Theme_ = s.Theme;
+        Theme = s.Theme;
         AccentColorHex = s.AccentColorHex;
         LanguageCode = s.LanguageCode;
         ReducedMotion = s.ReducedMotion;
@@ -99,11 +95,11 @@ public sealed partial class SettingsViewModel : ObservableObject, IRefreshable
 
     /// <summary>
     /// Theme and accent changes apply live and each passes the other's current value. Loading sets
-    /// Theme_ before AccentColorHex, so the first Apply still pairs the new theme with the field's
+    /// Theme before AccentColorHex, so the first Apply still pairs the new theme with the field's
     /// initial accent until the next line fires again.
     /// </summary>
-    partial void OnTheme_Changed(AppTheme value) => _theme.Apply(value, AccentColorHex);
-    partial void OnAccentColorHexChanged(string value) => _theme.Apply(Theme_, value);
+    partial void OnThemeChanged(AppTheme value) => _themeManager.Apply(value, AccentColorHex);
+    partial void OnAccentColorHexChanged(string value) => _themeManager.Apply(Theme, value);
     /// <summary>
     /// The language switches as soon as the code changes, before Save; it stays switched even if
     /// the user never saves.
@@ -140,7 +136,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IRefreshable
         // must also be read in LoadFromSettings, or a refresh will not restore it.
         await _settings.UpdateAsync(s =>
         {
-            s.Theme = Theme_;
+            s.Theme = Theme;
             s.AccentColorHex = AccentColorHex;
             s.LanguageCode = LanguageCode;
             s.ReducedMotion = ReducedMotion;
@@ -164,7 +160,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IRefreshable
 
         // The theme is applied again after the store is updated, so the visible look matches what
         // was written even if the hooks were skipped.
-        _theme.Apply(Theme_, AccentColorHex);
+        _themeManager.Apply(Theme, AccentColorHex);
         // The message is set only after the update completes; if UpdateAsync throws, no
         // confirmation appears.
         SavedMessage = "Settings saved.";
