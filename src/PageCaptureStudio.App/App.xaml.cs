@@ -21,7 +21,7 @@ namespace PageCaptureStudio.App;
 public partial class App : System.Windows.Application
 {
     private ServiceProvider? _services;
-    private PageCaptureStudio.App.Services.TrayService? _tray;
+    private TrayService? _tray;
     private MainWindow? _main;
 
     /// <summary>

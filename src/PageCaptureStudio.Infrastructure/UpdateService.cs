@@ -39,11 +39,10 @@ public sealed class UpdateService : IUpdateService
             // an unparsable feed version becomes 0.0.0 and never counts as newer.
             var latest = ParseVersion(feed.Version);
             var current = ParseVersion(CurrentVersion());
-            bool newer = latest > current;
             return new UpdateCheckResult
             {
                 CheckSucceeded = true,
-                UpdateAvailable = newer,
+                UpdateAvailable = latest > current,
                 LatestVersion = feed.Version,
                 ReleaseNotes = feed.Notes,
                 DownloadUrl = feed.Url

@@ -186,7 +186,7 @@ public sealed partial class CaptureWizardViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task SelectRegion()
+    private async Task SelectRegion()
     {
         // An existing region is offered as the starting selection. A null or empty result leaves
         // the current region as it is.
@@ -241,7 +241,7 @@ public sealed partial class CaptureWizardViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task TestCapture()
+    private async Task TestCapture()
     {
         if (!HasRegion)
         {
@@ -281,7 +281,7 @@ public sealed partial class CaptureWizardViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task Start()
+    private async Task Start()
     {
         if (!HasRegion)
         {
@@ -306,7 +306,7 @@ public sealed partial class CaptureWizardViewModel : ObservableObject
 
     private CaptureSettings BuildSettings()
     {
-        var settings = new CaptureSettings
+        return new CaptureSettings
         {
             Mode = Mode,
             Region = Region,
@@ -342,7 +342,5 @@ public sealed partial class CaptureWizardViewModel : ObservableObject
                 FileNamePrefix = FileNamePrefix,
             },
         };
-
-        return settings;
     }
 }

@@ -83,9 +83,9 @@ public sealed partial class HomeViewModel : ObservableObject, IRefreshable
     [ObservableProperty] private bool _isFreePlan;
 
     [RelayCommand] private void Upgrade() => _navigation.Navigate("License");
-    [RelayCommand] private void NewAutomatic() => _navigation.Navigate("Wizard", PageCaptureStudio.Core.Models.CaptureMode.Automatic);
-    [RelayCommand] private void NewManual() => _navigation.Navigate("Wizard", PageCaptureStudio.Core.Models.CaptureMode.Manual);
-    [RelayCommand] private void NewTimed() => _navigation.Navigate("Wizard", PageCaptureStudio.Core.Models.CaptureMode.Timed);
+    [RelayCommand] private void NewAutomatic() => _navigation.Navigate("Wizard", CaptureMode.Automatic);
+    [RelayCommand] private void NewManual() => _navigation.Navigate("Wizard", CaptureMode.Manual);
+    [RelayCommand] private void NewTimed() => _navigation.Navigate("Wizard", CaptureMode.Timed);
 
     [RelayCommand]
     private async Task OpenSession(SessionSummary? summary)

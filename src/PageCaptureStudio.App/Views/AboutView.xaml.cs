@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace PageCaptureStudio.App.Views;
 
-public partial class AboutView : System.Windows.Controls.UserControl
+public partial class AboutView : UserControl
 {
     public AboutView()
     {

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace PageCaptureStudio.App.Views;
 
-public partial class CaptureWizardView : System.Windows.Controls.UserControl
+public partial class CaptureWizardView : UserControl
 {
     /// <summary>
     /// Loads the XAML-defined layout.

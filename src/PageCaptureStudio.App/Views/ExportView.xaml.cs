@@ -1,3 +1,3 @@
 using System.Windows.Controls;
 namespace PageCaptureStudio.App.Views;
-public partial class ExportView : System.Windows.Controls.UserControl { public ExportView(){ InitializeComponent(); } }
+public partial class ExportView : UserControl { public ExportView(){ InitializeComponent(); } }
